@@ -156,7 +156,7 @@ namespace NordaFen
 						ret = null;
 						_downloadFileParameters = null;
 					}
-				}, token);
+				});
 			}
 
 			await Task.WhenAll(downloadTasks).ConfigureAwait(false);
