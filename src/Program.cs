@@ -44,6 +44,7 @@ namespace NordaFen
 			Utils.downloadCategoryAsPath = withSeparator(Utils.utilGetConfigValue("downloadCategory"));
 			Directory.CreateDirectory(Utils.downloadFolder + Utils.downloadCategoryAsPath);
 
+			// as at a new start, the records come from the cache file alone
 			FileInfoStore.Dispose();
 			FileInfoStore.XMLFile = Utils.downloadFolder + Utils.downloadCategoryAsPath + "NordaFenCache.xml";
 			FileInfoStore.LoadFromXml();
