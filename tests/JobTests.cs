@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using NordaFen.asyncModels;
-using NordaFen.Stubs;
 using Xunit;
 
 namespace NordaFen.Tests
