@@ -42,11 +42,11 @@ namespace NordaFen
 		{
 			Utils.downloadFolder = withSeparator(Utils.utilGetConfigValue("downloadFolder"));
 			Utils.downloadCategoryAsPath = withSeparator(Utils.utilGetConfigValue("downloadCategory"));
-			Directory.CreateDirectory(Utils.downloadFolder + Utils.downloadCategoryAsPath);
+			Directory.CreateDirectory(Utils.GetLocalFilePath("", ""));
 
 			// as at a new start, the records come from the cache file alone
 			FileInfoStore.Dispose();
-			FileInfoStore.XMLFile = Utils.downloadFolder + Utils.downloadCategoryAsPath + "NordaFenCache.xml";
+			FileInfoStore.XMLFile = Utils.GetLocalFilePath("", "NordaFenCache.xml");
 			FileInfoStore.LoadFromXml();
 		}
 

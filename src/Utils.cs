@@ -146,16 +146,17 @@ namespace NordaFen
 		public static bool CheckFileETag_fileinfostore(string folder, string name, string ETag, string FileHash, long fileSize, string filePath)
 		{
 			FileRecord record;
+			ETag = ETag ?? "";
 			if (!ScanState.Records.TryGetValue(folder + name, out record))
 			{
-				ScanState.Records[folder + name] = new FileRecord { Name = name, Folder = folder, Size = fileSize, ETag = ETag ?? "" };
+				ScanState.Records[folder + name] = new FileRecord { Name = name, Folder = folder, Size = fileSize, ETag = ETag };
 				return true;
 			}
 
-			if (record.ETag == (ETag ?? ""))
+			if (record.ETag == ETag)
 				return true;
 
-			record.ETag = ETag ?? "";
+			record.ETag = ETag;
 			record.Size = fileSize;
 			record.FileHash = null;
 			return false;

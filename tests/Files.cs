@@ -31,11 +31,6 @@ namespace NordaFen.Tests
 			return data;
 		}
 
-		public static string Local(string relativePath)
-		{
-			return Utils.downloadFolder + Utils.downloadCategoryAsPath + relativePath;
-		}
-
 		public static string List()
 		{
 			string list = Path.Combine(Root, "list.xml");

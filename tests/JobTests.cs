@@ -59,15 +59,15 @@ namespace NordaFen.Tests
 			using (Files.Center())
 			{
 				Assert.Equal(0, Program.downloadPackage(list).Result);
-				Assert.Equal(a, File.ReadAllBytes(Files.Local("a.bin")));
-				Assert.Equal(c, File.ReadAllBytes(Files.Local("sub/deeper/c.bin")));
+				Assert.Equal(a, File.ReadAllBytes(Utils.GetLocalFilePath("", "a.bin")));
+				Assert.Equal(c, File.ReadAllBytes(Utils.GetLocalFilePath("", "sub/deeper/c.bin")));
 				Assert.Equal(300000 + 123457 + 6, Utils.downloadedSize);
 
-				File.WriteAllBytes(Files.Local("a.bin"), a.Take(100000).ToArray());
+				File.WriteAllBytes(Utils.GetLocalFilePath("", "a.bin"), a.Take(100000).ToArray());
 				Program.setupDownloadFolder();
 				Assert.Equal(3, ScanState.Records.Count);		// loaded from the cache file
 				Assert.Equal(0, Program.downloadPackage(list).Result);
-				Assert.Equal(a, File.ReadAllBytes(Files.Local("a.bin")));
+				Assert.Equal(a, File.ReadAllBytes(Utils.GetLocalFilePath("", "a.bin")));
 				Assert.Equal(200000, Utils.downloadedSize);
 			}
 		}
@@ -89,7 +89,7 @@ namespace NordaFen.Tests
 				File.SetLastWriteTimeUtc(Path.Combine(Files.Root, "Packages", "Demo", "sub", "b.bin"), DateTime.UtcNow.AddHours(1));
 				Program.setupDownloadFolder();
 				Assert.Equal(0, Program.downloadPackage(Files.List()).Result);
-				Assert.Equal(changed, File.ReadAllBytes(Files.Local("sub/b.bin")));
+				Assert.Equal(changed, File.ReadAllBytes(Utils.GetLocalFilePath("", "sub/b.bin")));
 				Assert.Equal(40000, Utils.downloadedSize);
 			}
 		}

@@ -50,17 +50,17 @@ namespace NordaFen.Tests
 			string list = Files.List();
 			var listed = Program.readList(list).ToDictionary(f => (string)f[1]);
 
-			File.WriteAllBytes(Files.Local("complete"), data["complete"]);
-			File.WriteAllBytes(Files.Local("partial"), data["partial"].Take(400).ToArray());
-			File.WriteAllBytes(Files.Local("longer"), data["longer"].Concat(new byte[] { 7 }).ToArray());
+			File.WriteAllBytes(Utils.GetLocalFilePath("", "complete"), data["complete"]);
+			File.WriteAllBytes(Utils.GetLocalFilePath("", "partial"), data["partial"].Take(400).ToArray());
+			File.WriteAllBytes(Utils.GetLocalFilePath("", "longer"), data["longer"].Concat(new byte[] { 7 }).ToArray());
 			byte[] probe = data["probe"].Take(400).ToArray();
 			probe[100] ^= 0x0F;				// (1000 / 10) * 1 is a probe position
-			File.WriteAllBytes(Files.Local("probe"), probe);
-			File.WriteAllBytes(Files.Local("etag"), data["etag"]);
+			File.WriteAllBytes(Utils.GetLocalFilePath("", "probe"), probe);
+			File.WriteAllBytes(Utils.GetLocalFilePath("", "etag"), data["etag"]);
 			ScanState.Records["etag"] = new FileRecord { Name = "etag", Folder = "", Size = 1000, ETag = "before" };
 			byte[] cached = (byte[])data["cached"].Clone();
 			cached[150] ^= 0x0F;			// not a probe position
-			File.WriteAllBytes(Files.Local("cached"), cached);
+			File.WriteAllBytes(Utils.GetLocalFilePath("", "cached"), cached);
 			ScanState.Records["cached"] = new FileRecord { Name = "cached", Folder = "", Size = 1000, ETag = (string)listed["cached"][6], FileHash = (string)listed["cached"][10] };
 
 			var scan = new MultiThreadedScanner().TaskScanAsync(Program.readList(list), null, CancellationToken.None).Result;
@@ -68,7 +68,7 @@ namespace NordaFen.Tests
 			// name: bytes already done, downloaded anew
 			var queued = scan.needDownloadFilesArrQ.ToDictionary(f => (string)f[1], f => System.Convert.ToInt64(f[2]) + ":" + f[5]);
 			Assert.Equal(new Dictionary<string, string> { { "partial", "400:False" }, { "longer", "0:True" }, { "probe", "0:True" }, { "etag", "0:True" } }, queued);
-			Assert.False(File.Exists(Files.Local("longer")));
+			Assert.False(File.Exists(Utils.GetLocalFilePath("", "longer")));
 			Assert.Equal(600 + 1000 + 1000 + 1000, scan.needDownloadFileTotalSize);
 			Assert.Null(ScanState.Records["etag"].FileHash);
 			Assert.Equal((string)listed["complete"][10], ScanState.Records["complete"].FileHash);

@@ -48,7 +48,7 @@ namespace NordaFen.Stubs
 		// the link's fields: 4 is the file's name, 5 its folder under the root, encrypted with AES
 		private string LocalPath(string fileLink)
 		{
-			string[] fields = new Encrypt_3DES().Decrypt(fileLink ?? "").Split('|');
+			string[] fields = new Encrypt_3DES().Decrypt(fileLink).Split('|');
 			if (fields.Length < 6)
 				return null;
 			return Path.Combine(root, new Encrypt_AES().Decrypt(fields[5]), fields[4]);
