@@ -131,7 +131,7 @@ namespace NordaFen
 							}
 
 							n_individual_reties += 1;
-							if ((++retry_files) > MAX_RETRY_FILES)
+							if (Interlocked.Increment(ref retry_files) > MAX_RETRY_FILES)
 							{
 								downloadThreadNeedsToStop = true;
 								errMsg = "Too many retries";
@@ -281,12 +281,15 @@ namespace NordaFen
 						using (FileStream fileStream = new FileStream(currentDownloadingFileName, fileMode, FileAccess.Write, FileShare.None, _options.BufferSize, useAsync: true))
 						{
 							byte[] buffer = new byte[_options.BufferSize];
+							bool bWritingFile = false;	// an IO error while reading is the network's, and the download goes on later
 							try
 							{
 								int read;
 								while ((read = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
 								{
+									bWritingFile = true;
 									await fileStream.WriteAsync(buffer, 0, read, token).ConfigureAwait(false);
+									bWritingFile = false;
 
 									if (token.IsCancellationRequested)
 									{
@@ -308,7 +311,7 @@ namespace NordaFen
 								ret.OK = false;
 								return ret;
 							}
-							catch (IOException e)
+							catch (IOException e) when (bWritingFile)
 							{
 								ret.OK = false;
 								int HRresult = Marshal.GetHRForException(e) & 0xFFFF;
@@ -366,11 +369,15 @@ namespace NordaFen
 			ret.BytesDownloaded = existingLength;
 			if (existingLength != item.ExpectedSize)
 			{
-				ret.BytesDownloaded = 0;
 				ret.OK = false;
 
-				AddToUpdRemainingBytes(localBytesRead);
-				AddToRemainingFileSize(localBytesRead);
+				// a shorter file is resumed, a longer one downloaded again
+				if (existingLength > item.ExpectedSize)
+				{
+					ret.BytesDownloaded = 0;
+					AddToUpdRemainingBytes(localBytesRead);
+					AddToRemainingFileSize(localBytesRead);
+				}
 				return ret;
 			}
 

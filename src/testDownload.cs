@@ -109,11 +109,15 @@ namespace NordaFen
 
 			if ( webResponse.ContentLength < 1 )
 			{
+				webResponse.Close();
 				return false;
 			}
 
 			if ( testDownloadNeedStop )
+			{
+				webResponse.Close();
 				return false;
+			}
 
 			string	downloadFolder		= Utils.utilGetConfigValue("downloadFolder");
 			try
@@ -154,6 +158,7 @@ namespace NordaFen
 					}
 					catch ( Exception )
 					{
+						chunk	= 0;		// a failed read ends the test with the bytes that came
 					}
 
 					if ( chunk <= 0 )
@@ -206,8 +211,14 @@ namespace NordaFen
 				// your download failed
 				return false;
 			}
-			catch ( Exception )
+			catch ( Exception e )
 			{
+				this.testDownloadError = e.Message;
+				if ( responseStream != null )
+					responseStream.Close();
+
+				if ( fos != null )
+					fos.Close();
 				return false;
 			}
 

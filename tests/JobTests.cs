@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using NordaFen.asyncModels;
+using NordaFen.Stubs;
 using Xunit;
 
 namespace NordaFen.Tests
@@ -56,7 +57,7 @@ namespace NordaFen.Tests
 			byte[] c = Files.Make(@"sub/deeper/c.bin", 123457, 7);
 			Files.Make(@"sub/b.txt", 6, 3);
 			string list = Files.List();
-			using (Files.Center())
+			using (DownloadCenter center = Files.Center())
 			{
 				Assert.Equal(0, Program.downloadPackage(list).Result);
 				Assert.Equal(a, File.ReadAllBytes(Utils.GetLocalFilePath("", "a.bin")));
@@ -69,6 +70,13 @@ namespace NordaFen.Tests
 				Assert.Equal(0, Program.downloadPackage(list).Result);
 				Assert.Equal(a, File.ReadAllBytes(Utils.GetLocalFilePath("", "a.bin")));
 				Assert.Equal(200000, Utils.downloadedSize);
+
+				// a transfer cut off partway goes on from where it stopped
+				File.Delete(Utils.GetLocalFilePath("", "a.bin"));
+				center.CutAfter = 100000;
+				Assert.Equal(0, Program.downloadPackage(list).Result);
+				Assert.Equal(a, File.ReadAllBytes(Utils.GetLocalFilePath("", "a.bin")));
+				Assert.Equal(300000, Utils.downloadedSize);
 			}
 		}
 	

@@ -15,6 +15,9 @@ namespace NordaFen.Stubs
 		private readonly string root;
 		private readonly HttpListener listener = new HttpListener();
 
+		// set by a test: the next file sent stops after this many bytes, as when the network drops
+		public long CutAfter;
+
 		public static void Main(string[] args)
 		{
 			DownloadCenter center = new DownloadCenter(args[0], args[1]);
@@ -83,6 +86,14 @@ namespace NordaFen.Stubs
 					}
 					response.ContentLength64 = fs.Length - start;
 					fs.Seek(start, SeekOrigin.Begin);
+					long cut = Interlocked.Exchange(ref CutAfter, 0);
+					if (cut > 0)
+					{
+						byte[] part = new byte[cut];
+						response.OutputStream.Write(part, 0, fs.Read(part, 0, part.Length));
+						response.Abort();
+						return;
+					}
 					fs.CopyTo(response.OutputStream);
 				}
 			}
