@@ -94,7 +94,7 @@ namespace NordaFen
 					while (!token.IsCancellationRequested && needDownloadFiles.Count > 0)
 					{
 						DownloadResult ret = null;
-						int n_individual_reties = 0;
+						int n_individual_retries = 0;
 						FileItem ret_file = new FileItem();
 						object[] _downloadFileParameters;
 						needDownloadFiles.TryDequeue(out _downloadFileParameters);
@@ -106,7 +106,7 @@ namespace NordaFen
 						ret_file.ExpectedSize = Convert.ToInt64(_downloadFileParameters[3]);
 						ret_file.encryptedFileLink = (string)_downloadFileParameters[4];
 						ret_file.ReDownload = (bool)_downloadFileParameters[5];
-						n_individual_reties = (int)_downloadFileParameters[8];
+						n_individual_retries = (int)_downloadFileParameters[8];
 
 						try
 						{
@@ -130,14 +130,14 @@ namespace NordaFen
 								criticalCTS.Cancel();
 							}
 
-							n_individual_reties += 1;
+							n_individual_retries += 1;
 							if (Interlocked.Increment(ref retry_files) > MAX_RETRY_FILES)
 							{
 								downloadThreadNeedsToStop = true;
 								errMsg = "Too many retries";
 								criticalCTS.Cancel();
 							}
-							_downloadFileParameters[8] = n_individual_reties;
+							_downloadFileParameters[8] = n_individual_retries;
 
 							if (ret.BytesDownloaded > 0)
 							{

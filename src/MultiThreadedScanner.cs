@@ -44,7 +44,7 @@ namespace NordaFen
 					while (!token.IsCancellationRequested && needScanFiles.Count > 0)
 					{
 						ScanResult ret = null;
-						int n_individual_reties = 0;
+						int n_individual_retries = 0;
 						object[] _downloadFileParameters;
 						needScanFiles.TryDequeue(out _downloadFileParameters);
 						if (_downloadFileParameters == null)
@@ -77,7 +77,7 @@ namespace NordaFen
 						if (!ret.Completed)
 						{
 							bAllFinishedFine = false;
-							_downloadFileParameters[8] = n_individual_reties;
+							_downloadFileParameters[8] = n_individual_retries;
 
 							if (ret.finishedFileSize > 0)
 							{
