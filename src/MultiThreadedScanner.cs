@@ -174,7 +174,7 @@ namespace NordaFen
 
 			if (existingLength <= fileSize)
 			{
-				eachFileProb = probateFile(filePath, fileSize);
+				eachFileProb = probeFile(filePath, fileSize);
 
 				for (i = 0; i < eachFileProb.Length; i++)
 				{
@@ -204,7 +204,7 @@ namespace NordaFen
 			return ret;
 		}
 
-		private byte[] probateFile(string filePath, long fileSize)
+		private byte[] probeFile(string filePath, long fileSize)
 		{
 			long[] localFileLocation = new long[10];
 			byte[] eachFileProb = new byte[10];
