@@ -134,7 +134,7 @@ namespace NordaFen
 				return false;
 			}
 
-			string testDownloadServerPath		= downloadFolder + "\\" + "temp.dat";
+			string testDownloadLocalPath		= downloadFolder + "\\" + "temp.dat";
 
 			Stream			responseStream		= null;
 			FileStream		fos					= null;
@@ -143,7 +143,7 @@ namespace NordaFen
 			{
 				responseStream					= webResponse.GetResponseStream();
 				FileMode	fileMode			= FileMode.Create;
-				fos								= new FileStream(testDownloadServerPath, fileMode );
+				fos								= new FileStream(testDownloadLocalPath, fileMode );
 
 				byte[]		Buffer				= new byte[2048];
 				int			chunk				= 0;
@@ -235,7 +235,7 @@ namespace NordaFen
 			FileStream	inStream		= null;
 			try
 			{
-				inStream = new FileStream(testDownloadServerPath, fileMode1);
+				inStream = new FileStream(testDownloadLocalPath, fileMode1);
 				long	fileLength = inStream.Length;
 			}
 			catch ( Exception )
