@@ -248,9 +248,8 @@ namespace NordaFen
 					request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(existingLength, null);
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				string err = e.Message;
 			}
 
 			try
@@ -331,9 +330,8 @@ namespace NordaFen
 								a_file_downloading_time = 0;
 								return ret;
 							}
-							catch (Exception e)
+							catch (Exception)
 							{
-								string err = e.Message;
 							}
 						}
 					}
@@ -347,15 +345,13 @@ namespace NordaFen
 							return ret;
 						}
 					}
-					catch (Exception e)
+					catch (Exception)
 					{
-						string err = e.Message;
 					}
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
-				string err = e.Message;
 			}
 			a_file_downloading_time = 0;
 

@@ -131,11 +131,10 @@ namespace NordaFen
 				return ret;
 			}
 
-			FileMode fileMode = FileMode.Open;
 			FileStream fs = null;
 			try
 			{
-				fs = new FileStream(filePath, fileMode);
+				fs = new FileStream(filePath, FileMode.Open);
 				existingLength = fs.Length;
 			}
 			catch (Exception e)

@@ -142,8 +142,7 @@ namespace NordaFen
 			try
 			{
 				responseStream					= webResponse.GetResponseStream();
-				FileMode	fileMode			= FileMode.Create;
-				fos								= new FileStream(testDownloadLocalPath, fileMode );
+				fos								= new FileStream(testDownloadLocalPath, FileMode.Create );
 
 				byte[]		Buffer				= new byte[2048];
 				int			chunk				= 0;
@@ -231,12 +230,10 @@ namespace NordaFen
 			if ( testDownloadNeedStop )
 				return false;
 
-			FileMode	fileMode1		= FileMode.Open;
 			FileStream	inStream		= null;
 			try
 			{
-				inStream = new FileStream(testDownloadLocalPath, fileMode1);
-				long	fileLength = inStream.Length;
+				inStream = new FileStream(testDownloadLocalPath, FileMode.Open);
 			}
 			catch ( Exception )
 			{
