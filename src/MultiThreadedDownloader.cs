@@ -258,7 +258,7 @@ namespace NordaFen
 				{
 					response.EnsureSuccessStatusCode();
 
-					// 2. Determine the file open mode
+					// Determine the file open mode
 					// - If re-downloading is required, use Create mode (clear old content)
 					// - If server returns 206 and there is existing data, use Append mode (continue downloading)
 					// - Otherwise, use Create mode (new file or full download)
