@@ -191,8 +191,7 @@ namespace NordaFen
 					}
 				}
 
-				bool bCompleted = (existingLength >= fileSize);
-				ret.Completed = bCompleted;
+				ret.Completed = (existingLength >= fileSize);
 				ret.finishedFileSize = existingLength;
 				return ret;
 			}
